@@ -139,10 +139,10 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
                     }
 
                     // Each name is appended as ", name", so the result starts with a separator;
-                    // e.g. ", Ann, Admin" becomes " Ann, Admin", keeping the leading space.
+                    // e.g. ", Ann, Admin" becomes "Ann, Admin".
                     if (userRequest != string.Empty)
                     {
-                        userRequest = userRequest[1..(userRequest.Length)];
+                        userRequest = userRequest[2..(userRequest.Length)];
                     }
 
                     // Data starts at row 2 below the header; column A holds a 1-based row number,

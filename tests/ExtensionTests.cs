@@ -59,8 +59,8 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness.Tests
 
             var sheet = new XLWorkbook(output).Worksheet(1);
             string[] Row(int row) => Enumerable.Range(1, 11).Select(x => sheet.Cell(row, x).GetString()).ToArray();
-            Assert.Equal(new[] { "1", "01/02/2026", "VPN", " Bob", "", "Done", "", "03/02/2026", "", "", "Reset" }, Row(2));
-            Assert.Equal(new[] { "2", "09/03/2026", "Printer", " Ann, Admin", "Network", "In progress", "12/03/2026", "", "Jam\nTray & roller", "", "" }, Row(3));
+            Assert.Equal(new[] { "1", "01/02/2026", "VPN", "Bob", "", "Done", "", "03/02/2026", "", "", "Reset" }, Row(2));
+            Assert.Equal(new[] { "2", "09/03/2026", "Printer", "Ann, Admin", "Network", "In progress", "12/03/2026", "", "Jam\nTray & roller", "", "" }, Row(3));
             Assert.Equal(3, sheet.LastRowUsed().RowNumber());
             Assert.False(File.Exists(template));
             Assert.Equal("To: ann@example.com\nSubject: Task Printer\nThe task Printer is now In progress.", _mail.ToString().Trim());
