@@ -68,7 +68,6 @@ namespace GALREVAN.Identity.Business
     {
         Task<IdmRole> FindRoleAsync(Guid applicationId, string name);
     }
-
 }
 
 namespace GALREVAN.ProjectManagement.Models
