@@ -23,7 +23,15 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
             
             // Leaves the stream position at the end of the copied data, which is why
             // DefaultConfigureExcel rewinds before opening.
-            source.CopyTo(FileStream);
+            try
+            {
+                source.CopyTo(FileStream);
+            }
+            catch (Exception)
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public ExcelFileHandler(string fileVirtualPath, FileMode fileMode)

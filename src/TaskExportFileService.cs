@@ -34,7 +34,7 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
 
         /// <summary>
         /// The template at pathVirtualFile is always deleted afterwards, whether or not the export
-        /// succeeded; any failure is swallowed, so filePath may simply not exist.
+        /// succeeded; any failure is rethrown to the caller.
         /// </summary>
         public async Task GetTaskFile(Guid applicationId, string pathVirtualFile, string filePath, TaskQueryModel queryModel, RequestUser actor)
         {
@@ -56,6 +56,7 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {
@@ -161,6 +162,7 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
 

@@ -67,12 +67,12 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness.Tests
         }
 
         [Fact]
-        public async Task Export_WithoutTasksSavesTheTemplateAndWithoutTemplateWritesNothing()
+        public async Task Export_WithoutTasksSavesTheTemplateAndWithoutTemplateFailsAndWritesNothing()
         {
             var (template, output, missing) = (Template(), TempPath(), TempPath());
 
             await ExportAsync(template, output);
-            await ExportAsync(missing, missing + ".xlsx");
+            await Assert.ThrowsAsync<FileNotFoundException>(() => ExportAsync(missing, missing + ".xlsx"));
 
             Assert.Equal(1, new XLWorkbook(output).Worksheet(1).LastRowUsed().RowNumber());
             Assert.False(File.Exists(template) || File.Exists(missing + ".xlsx"));
