@@ -54,10 +54,6 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
                 
                 handler.SaveFileStream(filePath);
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 handler?.Dispose();
@@ -103,67 +99,60 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
             
             for (var i = 0; i < tasks.Count; i++)
             {
-                try
+                // Reset on every row so a task without a project never shows the previous
+                // row's project.
+                project = null;
+
+                if (tasks[i].ProjectId.HasValue)
                 {
-                    // Reset on every row so a task without a project never shows the previous
-                    // row's project.
-                    project = null;
+                    project = projects.FirstOrDefault(x => x.Id == tasks[i].ProjectId.Value);
+                }
 
-                    if (tasks[i].ProjectId.HasValue)
+                var userRequest = string.Empty;
+
+                foreach (var s in tasks[i].ManagementObj)
+                {
+                    if (Guid.TryParse(s, out var userId))
                     {
-                        project = projects.FirstOrDefault(x => x.Id == tasks[i].ProjectId.Value);
-                    }
-
-                    var userRequest = string.Empty;
-
-                    foreach (var s in tasks[i].ManagementObj)
-                    {
-                        if (Guid.TryParse(s, out var userId))
+                        var user = users.FirstOrDefault(x => x.Id == userId);
+                        if (user != null)
                         {
-                            var user = users.FirstOrDefault(x => x.Id == userId);
-                            if (user != null)
-                            {
-                                userRequest = $"{userRequest}, {user.Name}";
-                            }
-                        }
-                        else
-                        {
-                            // Roles are looked up one call per entry per row, unlike users, which
-                            // are fetched in one batch.
-                            var role = await _roleService.FindRoleAsync(applicationId, s);
-
-                            if (role != null)
-                            {
-                                userRequest = $"{userRequest}, {role.Name}";
-                            }
+                            userRequest = $"{userRequest}, {user.Name}";
                         }
                     }
-
-                    // Each name is appended as ", name", so the result starts with a separator;
-                    // e.g. ", Ann, Admin" becomes "Ann, Admin".
-                    if (userRequest != string.Empty)
+                    else
                     {
-                        userRequest = userRequest[2..(userRequest.Length)];
-                    }
+                        // Roles are looked up one call per entry per row, unlike users, which
+                        // are fetched in one batch.
+                        var role = await _roleService.FindRoleAsync(applicationId, s);
 
-                    // Data starts at row 2 below the header; column A holds a 1-based row number,
-                    // e.g. the first task i=0 goes to row 2 with number 1.
-                    sheet.Range[$"A{i + 2}"].Text = $"{i + 1}";
-                    sheet.Range[$"B{i + 2}"].Text = ItHelpdeskExtendHelper.DateToString(tasks[i].FromDate);
-                    sheet.Range[$"C{i + 2}"].Text = tasks[i].Name;
-                    sheet.Range[$"D{i + 2}"].Text = userRequest;
-                    sheet.Range[$"E{i + 2}"].Text = project == null ? string.Empty : project.Name;
-                    sheet.Range[$"F{i + 2}"].Text = tasks[i].StatusObj.PMStatusEnumToString();
-                    sheet.Range[$"G{i + 2}"].Text = ItHelpdeskExtendHelper.DateToString(tasks[i].ToDate);
-                    sheet.Range[$"H{i + 2}"].Text = ItHelpdeskExtendHelper.DateToString(tasks[i].FinishDate);
-                    sheet.Range[$"I{i + 2}"].Text = tasks[i].Description.ConvertHtmlToPlainText();
-                    sheet.Range[$"J{i + 2}"].Text = tasks[i].RootCause.ConvertHtmlToPlainText();
-                    sheet.Range[$"K{i + 2}"].Text = tasks[i].Solution.ConvertHtmlToPlainText();
+                        if (role != null)
+                        {
+                            userRequest = $"{userRequest}, {role.Name}";
+                        }
+                    }
                 }
-                catch (Exception)
+
+                // Each name is appended as ", name", so the result starts with a separator;
+                // e.g. ", Ann, Admin" becomes "Ann, Admin".
+                if (userRequest != string.Empty)
                 {
-                    throw;
+                    userRequest = userRequest[2..(userRequest.Length)];
                 }
+
+                // Data starts at row 2 below the header; column A holds a 1-based row number,
+                // e.g. the first task i=0 goes to row 2 with number 1.
+                sheet.Range[$"A{i + 2}"].Text = $"{i + 1}";
+                sheet.Range[$"B{i + 2}"].Text = ItHelpdeskExtendHelper.DateToString(tasks[i].FromDate);
+                sheet.Range[$"C{i + 2}"].Text = tasks[i].Name;
+                sheet.Range[$"D{i + 2}"].Text = userRequest;
+                sheet.Range[$"E{i + 2}"].Text = project == null ? string.Empty : project.Name;
+                sheet.Range[$"F{i + 2}"].Text = tasks[i].StatusObj.PMStatusEnumToString();
+                sheet.Range[$"G{i + 2}"].Text = ItHelpdeskExtendHelper.DateToString(tasks[i].ToDate);
+                sheet.Range[$"H{i + 2}"].Text = ItHelpdeskExtendHelper.DateToString(tasks[i].FinishDate);
+                sheet.Range[$"I{i + 2}"].Text = tasks[i].Description.ConvertHtmlToPlainText();
+                sheet.Range[$"J{i + 2}"].Text = tasks[i].RootCause.ConvertHtmlToPlainText();
+                sheet.Range[$"K{i + 2}"].Text = tasks[i].Solution.ConvertHtmlToPlainText();
             }
 
             // Only registers the centered style in the workbook; no range is given it.
