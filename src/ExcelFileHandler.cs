@@ -181,14 +181,14 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
                 return;
             }
             
-            var richTextShipCodeComment = range.Comment.RichText;
+            var commentRichText = range.Comment.RichText;
         
-            var fontRichTextShipCodeComment = Workbook.CreateFont();
+            var commentFont = Workbook.CreateFont();
             
-            fontRichTextShipCodeComment.FontName = "Times New Roman";
-            fontRichTextShipCodeComment.Size = 12;
+            commentFont.FontName = "Times New Roman";
+            commentFont.Size = 12;
         
-            richTextShipCodeComment.SetFont(0, range.Comment.Text.Length, fontRichTextShipCodeComment);
+            commentRichText.SetFont(0, range.Comment.Text.Length, commentFont);
             
             range.CellStyle.ColorIndex = ExcelKnownColors.Red;
         }
