@@ -137,7 +137,7 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
                 // e.g. ", Ann, Admin" becomes "Ann, Admin".
                 if (userRequest != string.Empty)
                 {
-                    userRequest = userRequest[2..(userRequest.Length)];
+                    userRequest = userRequest[2..];
                 }
 
                 // Data starts at row 2 below the header; column A holds a 1-based row number,
@@ -159,7 +159,7 @@ namespace GALREVAN.ProjectManagement.ITHelpdesk.ExtendBusiness
             handler.GetStyleTableRowCenter();
 
             // One left-aligned bordered style covers all data cells, rows 2 through tasks.Count+1.
-            sheet.Range[$"A{2}:K{tasks.Count + 1}"].CellStyle = handler.CreateStyleTableRowLeft();
+            sheet.Range[$"A2:K{tasks.Count + 1}"].CellStyle = handler.CreateStyleTableRowLeft();
         }
 
         private async Task<IEnumerable<IdmUser>> ListAllUsers(Guid applicationId, IEnumerable<Guid>? userIds)
