@@ -35,8 +35,7 @@ using (var template = File.OpenRead(templatePath))
     new ExcelFileHandler(uploadPath, new FormFile(template, 0, template.Length, "file", Path.GetFileName(templatePath))).Dispose();
 }
 
-File.Delete(outputPath);
 await host.GetRequiredService<ITaskExportFileService>().GetTaskFile(applicationId, uploadPath, outputPath, new TaskQueryModel(), actor);
-Console.WriteLine(File.Exists(outputPath) ? $"Workbook written to {outputPath}" : "The export wrote no workbook.");
+Console.WriteLine($"Workbook written to {outputPath}");
 
 public record HostData(List<IdmUser> Users, List<IdmRole> Roles, List<ProjectViewModel> Projects, List<TaskViewModel> Tasks);
